@@ -5,6 +5,16 @@ using UnityEngine;
 
 namespace Lorrato.RoomMarks;
 
+/// <summary>A room's mark, in the order that Step cycles through.</summary>
+internal enum Mark : byte
+{
+    None,
+    Checked,
+    Valuables,
+    Danger,
+    Later,
+}
+
 internal readonly struct Entry
 {
     internal readonly Mark Mark;
