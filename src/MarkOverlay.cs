@@ -90,8 +90,9 @@ internal sealed class MarkOverlay : MonoBehaviour
         if (!level)
         {
             // Marks.Leave returns at once when no level is current, so calling it every frame
-            // off-level is cheap.
-            if (_map != null || _root != null) Reset();
+            // off-level is cheap. A map destroyed with its level compares equal to null, and so
+            // does the root under it, so they are checked as plain references.
+            if (_map is not null || _root is not null) Reset();
             Marks.Leave();
             return;
         }
