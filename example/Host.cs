@@ -137,7 +137,7 @@ internal static class Host
     /// <summary>The last frame's HUD labels without their shadows, the overlay's parts, and the sounds and flickers since the last show.</summary>
     private static string Show()
     {
-        var text = new StringBuilder();
+        var text = new StringBuilder($"== {PhotonNetwork.LocalPlayer?.NickName ?? "player"}\n");
         foreach (var (label, color) in Frames.Labels.Where(l => l.Color != Shadow)) text.AppendLine("hud: " + label);
         foreach (var part in MarkOverlay.Instance?.Root?.GetComponentsInChildren<SpriteRenderer>() ?? [])
         {
