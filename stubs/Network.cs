@@ -37,7 +37,7 @@ namespace Photon.Realtime
     {
         public Player(int actorNumber, string nickName) => (ActorNumber, NickName) = (actorNumber, nickName);
         public int ActorNumber { get; }
-        public string NickName { get; set; }
+        public string NickName { get; }
     }
 
     public sealed class Room

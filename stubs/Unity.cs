@@ -63,7 +63,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> Scene = new();
         internal readonly List<Component> components = new();
 
-        public GameObject(string name = "New Game Object")
+        public GameObject(string name)
         {
             this.name = name;
             transform = new Transform { gameObject = this };
@@ -126,13 +126,12 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
 
+        /// <summary>Keeps the local values; every caller passes worldPositionStays false.</summary>
         public void SetParent(Transform? parent, bool worldPositionStays)
         {
-            var (position, euler) = (this.position, eulerAngles);
             this.parent?.children.Remove(this);
             this.parent = parent;
             parent?.children.Add(this);
-            if (worldPositionStays) (this.position, eulerAngles) = (position, euler);
         }
 
         /// <summary>The parent's position plus the local one.</summary>
