@@ -10,18 +10,18 @@ using UnityEngine.InputSystem;
 namespace UnityEngine
 {
     public enum HideFlags { None, HideAndDontSave }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
+    public enum SpriteDrawMode { Simple, Tiled }
     public enum SpriteMeshType { FullRect, Tight }
     public enum TextureFormat { RGBA32 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum FontStyle { Normal, Bold }
     public enum TextAnchor { MiddleLeft, MiddleCenter, MiddleRight }
     public enum TextClipping { Overflow, Clip }
     public enum EventType { Layout, Repaint }
-    public enum SystemLanguage { English, Japanese, Unknown }
+    public enum SystemLanguage { English, Japanese }
 
     public class Object
     {
@@ -299,17 +299,14 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
     }
 
+    /// <summary>Nothing is rendered here, so the pixels are not kept.</summary>
     public sealed class Texture2D : Texture
     {
-        private readonly int _width;
-        private Color[] _pixels;
+        public Texture2D(int width, int height) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => (_width, _pixels) = (width, new Color[width * height]);
-
-        public void SetPixel(int x, int y, Color color) => _pixels[y * _width + x] = color;
-        public void SetPixels(Color[] colors) => _pixels = (Color[])colors.Clone();
-        /// <summary>There is no GPU to upload to.</summary>
+        public void SetPixel(int x, int y, Color color) { }
+        public void SetPixels(Color[] colors) { }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
