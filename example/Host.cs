@@ -109,13 +109,19 @@ internal static class Host
         Spawn("Level Generator").AddComponent<LevelGenerator>().Generated = true;
     }
 
-    /// <summary>room NAME X Z W D [truck|extraction]: a module with a room volume two metres high.</summary>
+    /// <summary>room NAME X Z W D [truck|extraction]: a room volume two metres high at (X, 0, Z), in the module that a repeated NAME shares.</summary>
     private static void Build(string[] words)
     {
-        var module = Spawn("Level - " + words[1]).AddComponent<Module>();
-        module.transform.position = new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3]));
+        var at = new Vector3(float.Parse(words[2]), 0f, float.Parse(words[3]));
+        var module = Level.Find(thing => thing.name == "Level - " + words[1])?.GetComponent<Module>();
+        if (module == null)
+        {
+            module = Spawn("Level - " + words[1]).AddComponent<Module>();
+            module.transform.position = at;
+        }
         var volume = new GameObject("Room Volume") { layer = LayerMask.NameToLayer("RoomVolume") };
         volume.transform.SetParent(module.transform, false);
+        volume.transform.position = at;
         var box = volume.AddComponent<BoxCollider>();
         box.center = new Vector3(0f, 1f, 0f);
         box.size = new Vector3(float.Parse(words[4]), 2f, float.Parse(words[5]));

@@ -32,6 +32,7 @@ internal sealed class MarkOverlay : MonoBehaviour
     private readonly List<SpriteRenderer> _icons = new();
     private readonly List<GameObject> _markParts = new();
     private readonly List<SpriteRenderer> _hoverParts = new();
+    private readonly HashSet<RoomVolume> _scanned = new();
     /// <summary>
     /// Version starts at 0, so -1 forces the first draw. Scan and Reset also set it to -1 to force
     /// a redraw.
@@ -364,7 +365,9 @@ internal sealed class MarkOverlay : MonoBehaviour
                 _rooms[volume.Module] = room;
                 _byKey[room.Key] = room;
             }
-            else if (room.Areas.Count > 0)
+
+            // Each volume is read once; a module's other volumes still add their areas.
+            if (!_scanned.Add(volume))
             {
                 continue;
             }
@@ -514,6 +517,7 @@ internal sealed class MarkOverlay : MonoBehaviour
         _map = null;
         _rooms.Clear();
         _byKey.Clear();
+        _scanned.Clear();
         _icons.Clear();
         _markParts.Clear();
         _hoverParts.Clear();

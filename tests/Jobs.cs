@@ -99,6 +99,11 @@ public class Jobs
         Assert.Contains("part: Mark icon | Room Marks Valuables | 1.00,1.00,1.00,1.00 | at 0.00,0.16,0.60 | size 0.45x0.45 | turned 90", show);
         Assert.Contains("part: Mark fill | Room Marks Checked pattern | 0.00,0.00,0.00,0.50 | at 0.20,0.12,0.60 | size 0.20x0.20", show);
         Assert.Contains("part: Mark icon | Room Marks Checked | 1.00,1.00,1.00,1.00 | at 0.20,0.16,0.60 | size 0.40x0.40 | turned 90", show);
+        // A room of two volumes is filled over both, and both count toward its span.
+        show = Shows("room Hall 0 6 10 10\nroom Hall 0 14 4 6\ngenerate\nframe\nmap\nframe\npress M\nframe\nshow\n")[0];
+        Assert.Contains("part: Mark fill | Room Marks Checked pattern | 0.00,0.00,0.00,0.50 | at 0.00,0.12,0.60 | size 1.00x1.00", show);
+        Assert.Contains("part: Mark fill | Room Marks Checked pattern | 0.00,0.00,0.00,0.50 | at 0.00,0.12,1.40 | size 0.40x0.60", show);
+        Assert.Contains("part: Mark icon | Room Marks Checked | 1.00,1.00,1.00,1.00 | at 0.00,0.16,0.60 | size 0.50x0.50", show);
     }
 
     [Fact]
