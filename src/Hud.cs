@@ -102,7 +102,7 @@ internal static class Hud
         float cell = w / 4f;
         float icon = unit * 1.6f;
         // Only indices 1 to 4 get a cell. Index 0 is never drawn here.
-        for (int i = 1; i < 5; i++)
+        for (int i = 1; i < Marks.Count; i++)
         {
             Mark mark = (Mark)i;
             bool held = room != null && entry.Mark == mark;

@@ -33,7 +33,7 @@ internal static class Icons
 
     internal static Sprite For(Mark mark)
     {
-        _marks ??= new Sprite[5];
+        _marks ??= new Sprite[Marks.Count];
         // Each sprite is built on first request and cached. (int)mark must be 0 to 4 to fit the
         // five-slot array.
         return _marks[(int)mark] ??= Make(mark.ToString(), (x, y) => Pixel(mark, x, y));
@@ -60,7 +60,7 @@ internal static class Icons
     /// </summary>
     internal static Sprite Pattern(Mark mark)
     {
-        _patterns ??= new Sprite[5];
+        _patterns ??= new Sprite[Marks.Count];
         return _patterns[(int)mark] ??= MakeTile(mark + " pattern", (x, y) => PatternPixel(mark, x, y));
     }
 
@@ -202,7 +202,7 @@ internal static class Icons
         var pixels = new Color[Size * Size];
         for (int row = 0; row < Size; row++)
             for (int column = 0; column < Size; column++)
-                pixels[row * Size + column] = paint((column + 0.5f) / 64f * 2f - 1f, (row + 0.5f) / 64f * 2f - 1f);
+                pixels[row * Size + column] = paint((column + 0.5f) / Size * 2f - 1f, (row + 0.5f) / Size * 2f - 1f);
         texture.SetPixels(pixels);
         texture.Apply(false, true);
         // With pixels per unit equal to Size, the sprite is one unit across.
