@@ -128,7 +128,6 @@ internal static class Icons
     private static Color Pixel(Mark mark, float x, float y)
     {
         Color tint = Tint(mark);
-        Color clear = new(0, 0, 0, 0);
         Color ink = Color.white;
         Color outline = new(0, 0, 0, 0.9f);
 
@@ -137,7 +136,7 @@ internal static class Icons
         {
             case Mark.Checked:
             {
-                if (r > 0.95f) return clear;
+                if (r > 0.95f) return Clear;
                 if (r > 0.82f) return outline;
                 // The tick is two strokes, each of half-width 0.13.
                 bool check = Segment(x, y, -0.45f, 0.00f, -0.12f, -0.35f) < 0.13f
@@ -147,7 +146,7 @@ internal static class Icons
             case Mark.Valuables:
             {
                 float diamond = Mathf.Abs(x) + Mathf.Abs(y);
-                if (diamond > 0.95f) return clear;
+                if (diamond > 0.95f) return Clear;
                 if (diamond > 0.80f) return outline;
                 bool glint = diamond < 0.32f && y > -0.05f;
                 return glint ? new Color(1f, 0.97f, 0.75f) : tint;
@@ -158,7 +157,7 @@ internal static class Icons
                 // from the sloped sides, where 1.73 is about √3. Above 0.06 is outside, and from
                 // -0.08 to 0.06 is the outline.
                 float tri = Mathf.Max(-y - 0.75f, (Mathf.Abs(x) * 1.73f + y) * 0.5f - 0.45f);
-                if (tri > 0.06f) return clear;
+                if (tri > 0.06f) return Clear;
                 if (tri > -0.08f) return outline;
                 bool body = Mathf.Abs(x) < 0.09f
                           && (y > -0.25f && y < 0.38f || y > -0.55f && y < -0.38f);
@@ -166,14 +165,14 @@ internal static class Icons
             }
             case Mark.Later:
             {
-                if (r > 0.95f) return clear;
+                if (r > 0.95f) return Clear;
                 if (r > 0.82f) return outline;
                 bool hand = Segment(x, y, 0f, 0f, 0f, 0.5f) < 0.09f
                          || Segment(x, y, 0f, 0f, 0.38f, 0f) < 0.09f;
                 return hand ? ink : tint;
             }
             default:
-                return clear;
+                return Clear;
         }
     }
 

@@ -51,7 +51,7 @@ internal sealed class MarkOverlay : MonoBehaviour
     private float _nextScan;
     private bool _entered;
 
-    internal System.Collections.Generic.IEnumerable<Room> Rooms => _rooms.Values;
+    internal IEnumerable<Room> Rooms => _rooms.Values;
 
     private void Awake()
     {
@@ -260,7 +260,7 @@ internal sealed class MarkOverlay : MonoBehaviour
         // Adding Count keeps the sum non-negative, so stepping back wraps around: 0 - 1 + 5 = 4,
         // the last mark.
         var next = ((byte)Marks.Get(Hovered.Key) + direction + Marks.Count) % Marks.Count;
-        Marks.Set(Hovered.Key, (Mark)(byte)next);
+        Marks.Set(Hovered.Key, (Mark)next);
     }
 
     internal void CycleHovered() => Step(1);
